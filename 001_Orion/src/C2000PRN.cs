@@ -1,4 +1,5 @@
 using System;
+using Dalvatec.Util;
 using System.IO.Ports;
 using System.Text;
 using System.Reflection;

@@ -1,5 +1,6 @@
 using System;
 using System.Text;
+using Dalvatec.Util;
 
 namespace Orion
 {
