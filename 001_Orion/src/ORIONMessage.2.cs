@@ -37,6 +37,8 @@ namespace Orion
 					ORIONMessage orionMsg = new ORIONMessage(orionMsgType);
 					orionMsg.Header.Counter = (uint)_msg.Get("Counter");
 					orionMsg.Header.IPAddress = (uint)_msg.Get("IPAddress");
+					foreach (DictionaryEntry param in _msg.Params)
+						orionMsg.Set(param.Key.ToString(), param.Value);
 					switch (orionMsgType)
 					{
 						case ORIONMessage.TYPE.ALARM: 

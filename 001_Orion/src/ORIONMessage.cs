@@ -274,10 +274,10 @@ namespace Orion
 
 		public bool Pack()
 		{
-			// Only the four header-only types (CLIENT_ACK, PARTS_REQUEST, TIME_REQUEST,
-			// SERVER_REQUEST) get a packed header and return true. Every other type gets a
-			// zero-filled buffer of its fixed size and returns false.
+			// Every known type gets a buffer of its fixed size, its body written from Params at
+			// the offsets Unpack reads, and a packed header; an unknown type returns false.
 			bool ret = false;
+			bool known = true;
 			Header.PacketType = (uint)Type;
 			switch(Type)
 			{
@@ -285,75 +285,139 @@ namespace Orion
 					// Buffer sizes here are total lengths including the 36-byte header. They must
 					// match the exact lengths Unpack checks for each type.
 					Content = new byte[188];
+					PackString("AlarmText", 36, 32);
+					PackUint("Part", 68);
+					PackUint("PartState", 72);
+					PackString("PartName", 76, 28);
+					PackString("ZoneName", 104, 28);
+					PackString("OrganName", 132, 28);
+					PackUint("Time1", 160);
+					PackUint("Time2", 164);
+					PackUint("Address", 168);
+					PackUint("ObjectCode", 172);
+					PackUint("PlaneCode", 176);
+					PackUint("PlanePartCode", 180);
+					PackUint("PlaneZoneCode", 184);
 					break;
 				case ORIONMessage.TYPE.EVENT:
 					Content = new byte[128];
+					PackUint("Time1", 36);
+					PackUint("Time2", 40);
+					PackUint("Color", 44);
+					PackString("EventText", 48, 80);
 					break;
 				case ORIONMessage.TYPE.PARTS_LIST:
 					Content = new byte[68];
+					PackUint("Part", 36);
+					PackString("PartName", 40, 28);
 					break;
 				case ORIONMessage.TYPE.ZONES_LIST:
 					Content = new byte[72];
+					PackUint("Zone", 36);
+					PackUint("Part", 40);
+					PackString("ZoneName", 44, 28);
 					break;
 				case ORIONMessage.TYPE.PART_STATE:
 					Content = new byte[44];
+					PackUint("Part", 36);
+					PackUint("PartState", 40);
 					break;
 				case ORIONMessage.TYPE.PART_P_STATE:
 					Content = new byte[52];
+					PackUint("Part", 36);
+					PackUint("PlaneCode", 40);
+					PackUint("PlanePartCode", 44);
+					PackUint("PlanePartState", 48);
 					break;
 				case ORIONMessage.TYPE.ZONE_STATE:
 					Content = new byte[52];
+					// Address1 and Address2 are the two low bytes of the address word.
+					ORIONMessage.SYS.UintToBytes(((UintParam("Address1") & 0xFF) << 8) | (UintParam("Address2") & 0xFF), Content, 36);
+					PackUint("PlaneCode", 40);
+					PackUint("PlaneZoneCode", 44);
+					PackUint("PlaneZoneState", 48);
 					break;
 				case ORIONMessage.TYPE.KEY_ANSWER:
-					Content = new byte[56];
-					break;
 				case ORIONMessage.TYPE.SERVER_ANSWER:
 					Content = new byte[56];
+					for (int i = 0; i < 5; i++)
+						PackUint("Reserv" + i, 36 + 4 * i);
 					break;
 				case ORIONMessage.TYPE.ELEMENT_STATE:
 					Content = new byte[56];
+					PackUint("ElementType", 36);
+					PackUint("ElementId", 40);
+					PackUint("PlaneCode", 44);
+					PackUint("PlaneElementCode", 48);
+					PackUint("PlaneElementState", 52);
 					break;
 				case ORIONMessage.TYPE.TIME_ANSWER:
 					Content = new byte[44];
+					PackUint("Time1", 36);
+					PackUint("Time2", 40);
 					break;
 				case ORIONMessage.TYPE.CLIENT_ACK:
-					Content = new byte[36];
-					
-					if (Header.Pack(Content))
-						ret = true;
-					break;
 				case ORIONMessage.TYPE.PARTS_REQUEST:
+				case ORIONMessage.TYPE.TIME_REQUEST:
+				case ORIONMessage.TYPE.SERVER_REQUEST:
 					Content = new byte[36];
-					if (Header.Pack(Content))
-						ret = true;
 					break;
 				case ORIONMessage.TYPE.PART_CONTROL:
 					Content = new byte[52];
+					PackUint("Time1", 36);
+					PackUint("Time2", 40);
+					PackUint("Part", 44);
+					PackUint("Command", 48);
 					break;
-				
 				case ORIONMessage.TYPE.ZONE_CONTROL:
 					Content = new byte[52];
-					break;
-				case ORIONMessage.TYPE.TIME_REQUEST:
-					Content = new byte[36];
-					if (Header.Pack(Content))
-						ret = true;
+					PackUint("Time1", 36);
+					PackUint("Time2", 40);
+					PackUint("Zone", 44);
+					PackUint("Command", 48);
 					break;
 				case ORIONMessage.TYPE.SECURITY_KEY:
 					Content = new byte[40];
-					break;
-				case ORIONMessage.TYPE.SERVER_REQUEST:
-					Content = new byte[36];
-					if (Header.Pack(Content))
-						ret = true;
+					PackUint("SecurityKey", 36);
 					break;
 				case ORIONMessage.TYPE.GUARDIAN_INFO:
 					Content = new byte[120];
+					PackString("LastName", 36, 28);
+					PackString("FirstName", 64, 28);
+					PackString("MiddleName", 92, 28);
 					break;
 				default:
+					known = false;
 					break;
 			}
+			if (known && Header.Pack(Content))
+				ret = true;
 			return ret;
+		}
+
+		//number param as uint, 0 when missing
+		private uint UintParam(string _key)
+		{
+			try
+			{
+				return Convert.ToUInt32(Get(_key));
+			}
+			catch (Exception)
+			{
+				return 0;
+			}
+		}
+
+		//write number param at offset in Content
+		private void PackUint(string _key, int _offset)
+		{
+			ORIONMessage.SYS.UintToBytes(UintParam(_key), Content, _offset);
+		}
+
+		//write text param at offset in Content
+		private void PackString(string _key, int _offset, int _count)
+		{
+			ORIONMessage.SYS.StringToBytes(Get(_key).ToString(), Content, _offset, _count);
 		}
 
 		//unpack content raw data

@@ -71,6 +71,50 @@ namespace OrionTests
             Assert.StartsWith("OrionType: 2 ", MessagePacker.DebugMessage(msg));
         }
 
+        static Message RoundTrip(ORIONMessage.TYPE type, params object[] fields)
+        {
+            Message msg = new Message(MessageType.MESSAGE_ARM_ORION);
+            msg.Set("OrionType", type);
+            msg.Set("Counter", 5u);
+            msg.Set("IPAddress", 0x0100007Fu);
+            for (int i = 0; i < fields.Length; i += 2)
+                msg.Set((string)fields[i], fields[i + 1]);
+            Assert.True(MessagePacker.Pack(msg));
+            Message back = new Message("", msg.Content);
+            Assert.True(MessagePacker.Unpack(back));
+            Assert.Equal((uint)type, back.Get("OrionType"));
+            Assert.Equal(5u, back.Get("Counter"));
+            Assert.Equal(0x0100007Fu, back.Get("IPAddress"));
+            return back;
+        }
+
+        [Fact]
+        public void PackMirrorsUnpack()
+        {
+            Message part = RoundTrip(ORIONMessage.TYPE.PART_CONTROL, "Time1", 10u, "Time2", 20u, "Part", 3u, "Command", ORIONMessage.PARTCONTROL.ARM);
+            Assert.Equal(52, part.Content.Length);
+            Assert.Equal(10u, part.Get("Time1"));
+            Assert.Equal(20u, part.Get("Time2"));
+            Assert.Equal(3u, part.Get("Part"));
+            Assert.Equal((uint)ORIONMessage.PARTCONTROL.ARM, part.Get("Command"));
+
+            Message guardian = RoundTrip(ORIONMessage.TYPE.GUARDIAN_INFO, "LastName", "Ivanov", "FirstName", "Petr");
+            Assert.Equal("Ivanov", guardian.Get("LastName"));
+            Assert.Equal("Petr", guardian.Get("FirstName"));
+            Assert.Equal("", guardian.Get("MiddleName"));
+
+            Assert.Equal(36, RoundTrip(ORIONMessage.TYPE.SERVER_REQUEST).Content.Length);
+
+            // every type packs to the length its Unpack accepts; an unknown one does not pack
+            foreach (ORIONMessage.TYPE type in Enum.GetValues(typeof(ORIONMessage.TYPE)))
+            {
+                ORIONMessage orion = new ORIONMessage(type);
+                Assert.True(orion.Pack(), type.ToString());
+                Assert.True(new ORIONMessage(orion.Content).Unpack(), type.ToString());
+            }
+            Assert.False(new ORIONMessage((ORIONMessage.TYPE)99).Pack());
+        }
+
         const string OnRsEvent = "<?xml version=\"1.0\" encoding=\"Windows-1251\" ?><methodCall><methodName>ONRSEVENT</methodName><params><param><value><struct>"
             + "<member><name>EVENT</name><value><int>24</int></value></member>"
             + "<member><name>ADDRPORT</name><value><int>2</int></value></member>"
