@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using System.Windows.Forms;
 using System.Xml;
+using Dalvatec.Util;
 
 namespace OrionConnector
 {
@@ -43,9 +44,10 @@ namespace OrionConnector
 
         protected override void OnStart(string[] args)
         {
-            // The config file is resolved next to the executable, not the working directory,
-            // because a Windows service starts with the system directory as its current directory.
-            string cfg_filename = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            // The config file is resolved next to the program, not the working directory, because
+            // a service starts with the system directory as its current directory (and under Mono
+            // the process's main module is the mono binary, not the program).
+            string cfg_filename = AppDomain.CurrentDomain.BaseDirectory;
             cfg_filename = Path.Combine(cfg_filename, ORIONConnectorService.ConfigFileName);
             if (LoadConfig(cfg_filename))
             { 
@@ -76,10 +78,10 @@ namespace OrionConnector
                         // setting; any other protocol value never connects.
                         switch (ARMProtocol)
                         {
-                            case Orion.Module.PROTOCOL.ORION:
+                            case Orion.Module.PROTOCOL.ARMORION:
                                 _module.Connect(ARMOrionIP);
                                 break;
-                            case Orion.Module.PROTOCOL.ORIONPRO:
+                            case Orion.Module.PROTOCOL.ARMORIONPRO:
                                 _module.Connect(ARMOrionPROAddress);
                                 break;
                         }
