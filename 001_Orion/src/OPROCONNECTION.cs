@@ -590,7 +590,7 @@ namespace Orion
                             EndPoint = parts[0];
                             // Earlier incoming connections from the same address are closed before
                             // this one takes over.
-                            CONNECTION.CloseIncomingConnections(EndPoint);
+                            ParentModule.CloseIncomingConnections(EndPoint);
                             RemoteIP = EndPoint;
                             RemotePort = port;
                             ConnectionThread_SetConnected(true);

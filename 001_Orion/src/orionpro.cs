@@ -193,11 +193,13 @@ namespace Orion
             {
                 while (true)
                 {
-                    // Index 0 is the exit event, so if both events are set together, exit wins.
+                    // Index 0 is the exit event, so if both events are set together, exit wins,
+                    // but an unsubscribe still pending is sent before the thread ends.
                     // The 1000 ms timeout makes the self-test run about once a second.
                     switch (WaitHandle.WaitAny(handles, 1000, true))
                     {
                         case 0:
+                            if (_UnsubscribeEvent.WaitOne(0)) ModuleThread_Close();
                             return;
                         case 1:
                             // An unsubscribe request is sent once. The phase is then CLOSED, and

@@ -69,13 +69,20 @@ namespace OrionTests
             // started from another folder: the config is found beside the program
             Start("mono-service", "-l:" + lockFile + " -d:" + dir + " OrionConnector.exe /service /name:Test", Path.GetTempPath(), null).WaitForExit();
 
-            var accept = listener.AcceptTcpClientAsync();
-            Assert.True(accept.Wait(20000), "the service did not connect");
-            NetworkStream stream = accept.Result.GetStream();
-            stream.ReadTimeout = 15000;
-            Start("kill", File.ReadAllText(lockFile).Trim(), dir, null).WaitForExit();
-            Assert.Equal(0, stream.Read(new byte[64], 0, 64));
-            listener.Stop();
+            try
+            {
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(20000), "the service did not connect");
+                NetworkStream stream = accept.Result.GetStream();
+                stream.ReadTimeout = 15000;
+                Start("kill", File.ReadAllText(lockFile).Trim(), dir, null).WaitForExit();
+                Assert.Equal(0, stream.Read(new byte[64], 0, 64));
+            }
+            finally
+            {
+                listener.Stop();
+                if (File.Exists(lockFile)) Start("kill", "-9 " + File.ReadAllText(lockFile).Trim(), dir, null).WaitForExit();
+            }
         }
     }
 }
