@@ -188,12 +188,30 @@ namespace OrionTests
                 string received = log.Lines("received PART_CONTROL").Single();
                 Assert.Contains(" Part: 3", received);
                 Assert.Contains(" Command: 1029", received);
+
+                Message info = CONNECTION.GetConnectionsInfo();
+                Assert.Equal(1, info.Get("Count"));
+                Assert.Equal("1 OUTGOING (RemoteIP: 127.0.0.1:" + port + ", RestoreConnectionTime: 1, KeepAliveTime: 0, Connected: 1)", info.Get("Connect0"));
             }
             finally
             {
                 module.StopModule();
                 server.Stop();
             }
+        }
+
+        [Fact]
+        public void LogsGoBesideTheProgram()
+        {
+            int port = FreePort();
+            LineLog log = new LineLog();
+            ArmServer server = new ArmServer(port, log);
+            Module module = ConnectOrion(port, log, m => { m.CreateLog = true; m.LogLevel = (int)Tracer.eLogLevel.STATUS; });
+            module.StopModule();
+            server.Stop();
+            string text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OrionConnector.log"));
+            Assert.Contains(" ---------- Start Module v" + Module.Version + " ----------", text);
+            Assert.Contains(" Outgoing connection: Connect (127.0.0.1:" + port + ")", text);
         }
 
         static Module StartPro(string password, int clientPort)
