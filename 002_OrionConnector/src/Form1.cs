@@ -94,7 +94,7 @@ namespace OrionConnector
             else c.Text = value;
         }
 
-        private string PortValue(DataGridViewRow row, string field)
+        private static string PortValue(DataGridViewRow row, string field)
         {
             return Convert.ToString(row.Cells[field].Value);
         }

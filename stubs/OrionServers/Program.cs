@@ -180,6 +180,8 @@ namespace OrionServers
             login = _login;
             password = _password;
             log = _log;
+            // the subscriber answers at once, without "100 Continue"
+            ServicePointManager.Expect100Continue = false;
             listener.Prefixes.Add("http://127.0.0.1:8080/");
             listener.Start();
             new Thread(ServeLoop) { IsBackground = true }.Start();
@@ -253,7 +255,7 @@ namespace OrionServers
 
         /// <summary>
         /// "EVENT ADDRPORT ADDRDEVICE ADDRELEMENT INDEXOBJECT [IDPERSON]", posted to the subscriber
-        /// on a new connection; the HTTP answer is printed.
+        /// (which closes each connection after its answer); the HTTP answer is printed.
         /// </summary>
         public void SendEvent(string line)
         {
@@ -272,44 +274,21 @@ namespace OrionServers
             byte[] body = Encoding.Default.GetBytes(call);
             try
             {
-                string[] ipport = to.Split(':');
-                using (TcpClient client = new TcpClient(ipport[0], int.Parse(ipport[1])))
-                {
-                    NetworkStream stream = client.GetStream();
-                    byte[] head = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nHost: " + to + "\r\nContent-Type: text/xml\r\nContent-Length: " + body.Length + "\r\n\r\n");
-                    stream.Write(head, 0, head.Length);
+                WebRequest request = WebRequest.Create("http://" + to + "/");
+                request.Method = "POST";
+                request.ContentType = "text/xml";
+                request.ContentLength = body.Length;
+                using (Stream stream = request.GetRequestStream())
                     stream.Write(body, 0, body.Length);
-                    log.WriteLine("posted ONRSEVENT " + line);
-                    log.WriteLine("answer: " + ReadAnswer(stream));
-                }
+                log.WriteLine("posted ONRSEVENT " + line);
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.Default))
+                    log.WriteLine("answer: HTTP/" + response.ProtocolVersion + " " + (int)response.StatusCode + " " + response.StatusDescription + " " + reader.ReadToEnd());
             }
             catch (Exception ex)
             {
                 log.WriteLine("post error: " + ex.Message);
             }
-        }
-
-        /// <summary>
-        /// The HTTP answer: its header up to the blank line, then Content-Length bytes of body.
-        /// </summary>
-        private static string ReadAnswer(NetworkStream stream)
-        {
-            stream.ReadTimeout = 10000;
-            List<byte> data = new List<byte>();
-            int length = -1, headerEnd = -1, b;
-            while ((headerEnd < 0 || data.Count < headerEnd + length) && (b = stream.ReadByte()) >= 0)
-            {
-                data.Add((byte)b);
-                if (headerEnd < 0 && data.Count >= 4 && Encoding.ASCII.GetString(data.ToArray(), data.Count - 4, 4) == "\r\n\r\n")
-                {
-                    headerEnd = data.Count;
-                    length = 0;
-                    foreach (string header in Encoding.ASCII.GetString(data.ToArray()).Split('\n'))
-                        if (header.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                            length = int.Parse(header.Substring(15).Trim());
-                }
-            }
-            return Encoding.Default.GetString(data.ToArray()).Replace("\r\n", " ");
         }
 
         public void Stop()
