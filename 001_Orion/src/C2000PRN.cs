@@ -421,11 +421,10 @@ namespace Orion
 		void SerialDataReceivedProc(object sender, SerialDataReceivedEventArgs e)
 		{
 			// Runs on the SerialPort event thread. Only the bytes already counted are read, so the
-			// buffer is sized to that count. The handler is called with the length asked for, not
-			// the number actually read.
+			// buffer is sized to that count. The handler is called with the number actually read.
 			int _count = BytesToRead();
 			byte[] _buffer = new byte[_count];
-			ReadData(_buffer, 0, _count);
+			_count = ReadData(_buffer, 0, _count);
 
 			// передать управление обработчику принятых данных
 			if (DataReceived != null) DataReceived(this, _buffer, 0, _count);

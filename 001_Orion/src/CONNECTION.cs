@@ -251,12 +251,15 @@ public void ReceiveCallback(IAsyncResult result)
 		
 		if(0 != bytesRead)
 		{
-			// offset is advanced and then reset to zero below, so each callback parses only the
-			// bytes of this one read, starting at index 0; a frame split across two reads is not
-			// reassembled.
+			// offset counts the bytes kept in Buffer; each complete frame at its start (the
+			// header's Len gives the frame's size) is parsed and shifted out, and the bytes of a
+			// frame not yet complete stay for the next read.
 			offset += bytesRead;
 			
-			Message msg = new Message("", Buffer, 0, bytesRead);
+			int len;
+			while(offset >= ORIONMessage.HEADER.Length && (len = (int)ORIONMessage.SYS.UintFromBytes(Buffer, 8)) <= offset)
+			{
+			Message msg = new Message("", Buffer, 0, len);
 			
 			if(MessagePacker.Unpack(msg))
 			{
@@ -324,8 +327,9 @@ public void ReceiveCallback(IAsyncResult result)
 				LastTime = DateTime.Now;
 			}
 			
-			// Clear buffer
-			offset = 0;
+			// Shift the frame out of the buffer
+			offset = MoveBufferToLeft(Buffer, len, offset);
+			}
 			
 			// The receive is re-armed only after the message has been fully handled, so callbacks
 			// on one connection never overlap and Buffer is never written while it is being

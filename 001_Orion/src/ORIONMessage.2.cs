@@ -544,7 +544,7 @@ namespace Orion
 		}
 		public void Write(string _text, byte[] _src)
 		{
-			Write(_text + " " + ToHexString(_src, 0, _src.Length));
+			Write(_text + " " + ToHexString(_src, 0, _src == null ? 0 : _src.Length));
 		}
 		public void Write(string _text, byte[] _src, int _offset, int _len)
 		{
@@ -570,7 +570,7 @@ namespace Orion
 			string _text, byte[] _src)
 		{
 			if (level >= _level)
-				Write(_text + " " + ToHexString(_src, 0, _src.Length));
+				Write(_text + " " + ToHexString(_src, 0, _src == null ? 0 : _src.Length));
 		}
 		public void Write(eLogLevel _level,
 			string _text, byte[] _src, int _offset, int _len)

@@ -54,10 +54,9 @@ namespace Orion {
 			FrameInfo frame = new FrameInfo();
 			int start_index = GetPacketStartIndex(src, offset, size);
 			if (start_index >= 0) {
-				// Searches from the start marker to the window end. The size passed is size -
-				// start_index, which matches the window only when offset is 0, because start_index
-				// is absolute.
-				int stop_index = GetPacketEndIndex(src, start_index, size - start_index);
+				// Searches from the start marker to the window end; start_index is absolute, so the
+				// window end is offset + size.
+				int stop_index = GetPacketEndIndex(src, start_index, offset + size - start_index);
 				if (stop_index >= 0) {
 					frame.FrameType = FrameType.Good;
 					frame.Offset = start_index;
@@ -69,7 +68,7 @@ namespace Orion {
 				else {
 					frame.FrameType = FrameType.Partial;
 					frame.Offset = start_index;
-					frame.Count = size - start_index;
+					frame.Count = offset + size - start_index;
 				}
 			}
 			return frame;

@@ -59,7 +59,7 @@ namespace Orion
         ARMORIONPRO
     }
 
-    private static class CMD
+    private class CMD
     {
         public enum COMMAND
         {
@@ -70,34 +70,34 @@ namespace Orion
         }
 
         /// <summary>
-        /// One shared slot for a single pending command; its fields are written by the caller and
-        /// read by the module thread, guarded only by the _NewCommandEvent handshake, not by a
+        /// One slot per module for a single pending command; its fields are written by the caller
+        /// and read by the module thread, guarded only by the _NewCommandEvent handshake, not by a
         /// lock.
         /// </summary>
-        public static volatile COMMAND Command = COMMAND.StartReceive;
-        public static volatile string Text = "";
-        public static volatile string Text2 = "";
-        public static volatile int Int = 0;
+        public volatile COMMAND Command = COMMAND.StartReceive;
+        public volatile string Text = "";
+        public volatile string Text2 = "";
+        public volatile int Int = 0;
 
-        public static void Set(COMMAND _cmd)
+        public void Set(COMMAND _cmd)
         {
             Command = _cmd;
         }
 
-        public static void Set(COMMAND _cmd, string _text)
+        public void Set(COMMAND _cmd, string _text)
         {
             Command = _cmd;
             Text = _text;
         }
 
-        public static void Set(COMMAND _cmd, string _text, int _int)
+        public void Set(COMMAND _cmd, string _text, int _int)
         {
             Command = _cmd;
             Text = _text;
             Int = _int;
         }
 
-        public static void Set(COMMAND _cmd, string _text, int _int, string _text2)
+        public void Set(COMMAND _cmd, string _text, int _int, string _text2)
         {
             Command = _cmd;
             Text = _text;
@@ -113,6 +113,7 @@ namespace Orion
     }
 
     private List<C2000PORT> C2000Ports = new List<C2000PORT>();
+    private CMD _cmd = new CMD();
 
     public class COMPORT
     {
@@ -356,7 +357,7 @@ namespace Orion
       if(!_NewCommandEvent.WaitOne(0,true))
       { // Команда передается только когда нет предыдущей команды
         SStr ipport = SStr.GetFields(_remoteIP,':');
-        CMD.Set(CMD.COMMAND.Connect,ipport.GetField(0),SStr.StrToInt(ipport.GetField(1)));
+        _cmd.Set(CMD.COMMAND.Connect,ipport.GetField(0),SStr.StrToInt(ipport.GetField(1)));
 
         _NewCommandEvent.Set();
         return true;
@@ -368,7 +369,7 @@ namespace Orion
     {
       if(!_NewCommandEvent.WaitOne(0,true))
       { // Команда передается только когда нет предыдущей команды
-        CMD.Set(CMD.COMMAND.Connect,_remoteIP,_remotePort);
+        _cmd.Set(CMD.COMMAND.Connect,_remoteIP,_remotePort);
 
         _NewCommandEvent.Set();
         return true;
@@ -381,7 +382,7 @@ namespace Orion
       if(!_NewCommandEvent.WaitOne(0,true))
       { // Команда передается только когда нет предыдущей команды
         SStr ipport = SStr.GetFields(_remoteIP,':');
-        CMD.Set(CMD.COMMAND.Close,ipport.GetField(0),SStr.StrToInt(ipport.GetField(1)));
+        _cmd.Set(CMD.COMMAND.Close,ipport.GetField(0),SStr.StrToInt(ipport.GetField(1)));
 
         _NewCommandEvent.Set();
         return true;
@@ -393,7 +394,7 @@ namespace Orion
     {
       if(!_NewCommandEvent.WaitOne(0,true))
       { // Команда передается только когда нет предыдущей команды
-        CMD.Set(CMD.COMMAND.Close,_remoteIP,_remotePort);
+        _cmd.Set(CMD.COMMAND.Close,_remoteIP,_remotePort);
 
         _NewCommandEvent.Set();
         return true;
@@ -492,6 +493,8 @@ namespace Orion
 
       if(_ModuleThread != null)
       {
+        // Queued before the exit event, so the thread's last pass still delivers it.
+        if(GreaterOrEqualLogLevel(Tracer.eLogLevel.FATAL)) ModuleThread_DebugMessage("---------- Stop Module ----------");
         try
         {
           _ModuleThreadExitEvent.Set();
@@ -511,8 +514,6 @@ namespace Orion
         }
 
         _ModuleThread = null;
-
-        if(GreaterOrEqualLogLevel(Tracer.eLogLevel.FATAL)) ModuleThread_DebugMessage("---------- Stop Module ----------");
       }
       // Sets the event again so further Connect and Close calls return false while stopped.
       _NewCommandEvent.Set();
@@ -542,6 +543,9 @@ namespace Orion
             handles[2] = _MessageReceivedEvent;
             handles[3] = _SendMessageEvent;
 
+      // An exception is logged and the loop goes on, so queued messages and later commands are
+      // still handled; only an abort or the exit event ends the thread.
+      while(true)
       try
       {
         while(true)
@@ -603,7 +607,7 @@ namespace Orion
 
     private void ModuleThread_Commands()
     {
-      switch(CMD.Command)
+      switch(_cmd.Command)
       {
         case CMD.COMMAND.StartReceive:
         {
@@ -766,13 +770,13 @@ namespace Orion
         case PROTOCOL.ARMORION:
         {
           // CMD.Text - IP ADDRESS
-          CONNECTION.OpenOutgoingConnection(this,null,CMD.Text,CMD.Int,RestoreConnectionTime,KeepAliveTime,AcknowledgeTimeOut);
+          CONNECTION.OpenOutgoingConnection(this,null,_cmd.Text,_cmd.Int,RestoreConnectionTime,KeepAliveTime,AcknowledgeTimeOut);
           break;
         }
         case PROTOCOL.ARMORIONPRO:
         {
           // CMD.Text -  IP PORT 
-          orionPro.BolidAddress = CMD.Text;
+          orionPro.BolidAddress = _cmd.Text;
           orionPro.Start();
           break;  
         }
@@ -875,7 +879,7 @@ namespace Orion
       {
         case PROTOCOL.ARMORION:
           {
-            CONNECTION.StopConnections(CMD.Text); // CMD.Text - IP ADDRESS
+            CONNECTION.StopConnections(_cmd.Text); // CMD.Text - IP ADDRESS
             break;
           }
         case PROTOCOL.ARMORIONPRO:

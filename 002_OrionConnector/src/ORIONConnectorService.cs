@@ -88,6 +88,8 @@ namespace OrionConnector
                     }
                 }
             }
+            // A config that cannot be read fails the start, so the service manager reports it.
+            else throw new InvalidOperationException("Cannot read " + cfg_filename);
         }
 
         protected override void OnStop()

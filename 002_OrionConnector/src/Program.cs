@@ -99,8 +99,9 @@ namespace OrionConnector
             string serviceName = String.Format("ORIONConnector${0}", Environment.GetEnvironmentVariable("ServiceName"));
             string serviceDisplayName = String.Format("ORIONConnector({0})", Environment.GetEnvironmentVariable("ServiceName"));
             // The installed command line repeats /service and /name so that the service process
-            // resolves the same ServiceName when the service control manager starts it.
-            string binPath = String.Format("{0} /service /name:{1}", System.Reflection.Assembly.GetExecutingAssembly().Location, Environment.GetEnvironmentVariable("ServiceName"));
+            // resolves the same ServiceName when the service control manager starts it; the program
+            // path is quoted, so a folder with spaces is not split.
+            string binPath = String.Format("\"{0}\" /service /name:{1}", System.Reflection.Assembly.GetExecutingAssembly().Location, Environment.GetEnvironmentVariable("ServiceName"));
             // The service is created to start automatically, runs as LocalSystem with no password,
             // and uses its own process.
             IntPtr service = CreateService(manager, serviceName, serviceDisplayName, 0xf01ff, 0x10, 2, 1, binPath, null, null, null, "LocalSystem", "");

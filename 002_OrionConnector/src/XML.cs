@@ -255,18 +255,17 @@ namespace OrionConnector
                             XmlNode xmlNode2 = xmlNode.SelectSingleNode(path2.JoinFields(1, 255, "/"));
                             if (xmlNode2 == null)
                             {
-                                // Here fields start at 1 and are joined from field 0, so the
-                                // relative path keeps the leading "/" and the lookups are made
-                                // from the document root rather than from the indexed node.
+                                // Fields are joined from field 1, so each lookup is relative
+                                // to the indexed node.
                                 for (int i = 1; i < path2.Length; i++)
                                 {
-                                    xmlNode2 = xmlNode.SelectSingleNode(path2.JoinFields(0, i + 1, "/"));
+                                    xmlNode2 = xmlNode.SelectSingleNode(path2.JoinFields(1, i + 1, "/"));
                                     if (xmlNode2 == null)
                                     {
                                         // At the first level the new child goes directly under the
                                         // indexed node.
                                         if (i == 1) xmlNode2 = xmlNode;
-                                        else xmlNode2 = xmlNode.SelectSingleNode(path2.JoinFields(0, i, "/"));
+                                        else xmlNode2 = xmlNode.SelectSingleNode(path2.JoinFields(1, i, "/"));
                                         XmlNode xmlNode3 = xmlDoc.CreateNode(XmlNodeType.Element, path2[i], "");
                                         xmlNode2.AppendChild(xmlNode3);
                                     }

@@ -121,12 +121,7 @@ namespace OrionServers
         private void Send(Socket client, Message msg)
         {
             if (!MessagePacker.Pack(msg)) return;
-            // The client parses one packet a read, so packets go out one at a time, paced.
-            lock (client)
-            {
-                client.Send(msg.Content);
-                Thread.Sleep(100);
-            }
+            lock (client) client.Send(msg.Content);
             log.WriteLine("sent " + MessagePacker.DebugMessage(msg));
         }
 

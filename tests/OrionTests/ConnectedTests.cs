@@ -138,7 +138,9 @@ namespace OrionTests
             LineLog log = new LineLog();
             ArmServer server = new ArmServer(port, log);
             Recorder rec = null;
-            Module module = ConnectOrion(port, log, m => { rec = new Recorder(m); m.KeepAliveTime = 1; });
+            // a listener that throws once does not end the module's work
+            bool thrown = false;
+            Module module = ConnectOrion(port, log, m => { rec = new Recorder(m); m.KeepAliveTime = 1; m.C2000MessageReceived += row => { if (!thrown) { thrown = true; throw new InvalidOperationException(); } }; });
             try
             {
                 server.SendEvent(Break);
@@ -164,6 +166,77 @@ namespace OrionTests
             {
                 module.StopModule();
                 server.Stop();
+            }
+        }
+
+        static byte[] EventPacket(string text)
+        {
+            Message msg = new Message(MessageType.MESSAGE_ARM_ORION);
+            msg.Set("OrionType", ORIONMessage.TYPE.EVENT);
+            msg.Set("Counter", 0u);
+            msg.Set("IPAddress", 0u);
+            msg.Set("EventText", text);
+            Assert.True(MessagePacker.Pack(msg));
+            return msg.Content;
+        }
+
+        [Fact]
+        public void OrionPacketsSplitOrJoinedInReadsAreAllParsed()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Module module = new Module();
+            module.Protocol = Module.PROTOCOL.ARMORION;
+            Recorder rec = new Recorder(module);
+            try
+            {
+                module.StartModule();
+                module.Connect("127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (Socket server = listener.AcceptSocket())
+                {
+                    server.Send(EventPacket(Break).Concat(EventPacket("Взятие зоны охраны\t85/3\tЗона")).ToArray());
+                    byte[] split = EventPacket(Break);
+                    server.Send(split, 0, 50, SocketFlags.None);
+                    Thread.Sleep(300);
+                    server.Send(split, 50, split.Length - 50, SocketFlags.None);
+                    WaitFor(() => rec.Rows.Count == 3, "three rows");
+                    Assert.Contains("|ВЗЯТ ШС         | 85/3  |    |", rec.Rows[1]);
+                }
+            }
+            finally
+            {
+                module.StopModule();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void TwoModulesConnectEachToItsOwnServer()
+        {
+            TcpListener one = new TcpListener(IPAddress.Loopback, 0), two = new TcpListener(IPAddress.Parse("127.0.0.2"), 0);
+            one.Start();
+            two.Start();
+            Module first = new Module(), second = new Module();
+            first.Protocol = second.Protocol = Module.PROTOCOL.ARMORION;
+            // the first module's thread is busy when both commands are given
+            ManualResetEvent busy = new ManualResetEvent(false);
+            first.GetModuleMessageEvent += arg => { if (!busy.WaitOne(0)) { busy.Set(); Thread.Sleep(500); } };
+            try
+            {
+                first.StartModule();
+                second.StartModule();
+                Assert.True(busy.WaitOne(5000));
+                first.Connect("127.0.0.1:" + ((IPEndPoint)one.LocalEndpoint).Port);
+                second.Connect("127.0.0.2:" + ((IPEndPoint)two.LocalEndpoint).Port);
+                Assert.True(one.AcceptSocketAsync().Wait(20000), "the first module's server");
+                Assert.True(two.AcceptSocketAsync().Wait(20000), "the second module's server");
+            }
+            finally
+            {
+                first.StopModule();
+                second.StopModule();
+                one.Stop();
+                two.Stop();
             }
         }
 

@@ -40,7 +40,7 @@ namespace OrionTests
             string service = Path.Combine(scm, "ORIONConnector$Test");
             string output;
             Assert.Equal(0, Run("/register /name:Test", scm, out output));
-            Assert.Contains("BinaryPath=" + Program + " /service /name:Test", File.ReadAllText(service));
+            Assert.Contains("BinaryPath=\"" + Program + "\" /service /name:Test", File.ReadAllText(service));
             Assert.Contains("DisplayName=ORIONConnector(Test)", File.ReadAllText(service));
             Assert.NotEqual(0, Run("/register /name:Test", scm, out output));
             Assert.Contains("Win32Exception", output);
@@ -61,11 +61,18 @@ namespace OrionTests
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            string lockFile = Path.Combine(dir, "lock");
+            // a config without its booleans fails the start
+            File.WriteAllText(Path.Combine(dir, "OrionConnector.config"), "<config><ARM><Protocol>1</Protocol></ARM></config>");
+            using (Process failed = Start("mono-service", "--debug -l:" + lockFile + " -d:" + dir + " OrionConnector.exe /service", dir, null))
+            {
+                if (!failed.WaitForExit(20000)) failed.Kill();
+                Assert.True(failed.HasExited && failed.ExitCode != 0, "the service started without its config");
+            }
             File.WriteAllText(Path.Combine(dir, "OrionConnector.config"), "<config><ARM><AutoConnect>True</AutoConnect><Protocol>1</Protocol>"
                 + "<CreateLog>False</CreateLog><LogLevel>0</LogLevel><Orion><IP>127.0.0.1:" + port + "</IP><AcknowledgeTimeOut>25000</AcknowledgeTimeOut>"
                 + "<RestoreConnectionTime>25</RestoreConnectionTime><KeepAliveTime>0</KeepAliveTime><SendAcknowledge>True</SendAcknowledge></Orion>"
                 + "</ARM><C2000PRN><CreateLog>False</CreateLog></C2000PRN></config>");
-            string lockFile = Path.Combine(dir, "lock");
             // started from another folder: the config is found beside the program
             Start("mono-service", "-l:" + lockFile + " -d:" + dir + " OrionConnector.exe /service /name:Test", Path.GetTempPath(), null).WaitForExit();
 

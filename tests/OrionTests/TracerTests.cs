@@ -17,6 +17,8 @@ namespace OrionTests
             tracer.LogLevel = Tracer.eLogLevel.WARN;
             tracer.Error("kept");
             tracer.Info("dropped");
+            tracer.Write(Tracer.eLogLevel.ERROR, "no content", (byte[])null);
+            tracer.Write("no content either", (byte[])null);
             DateTime now = new DateTime(2026, 3, 31);
             foreach (string date in new string[] { "2026-02-28", "2026-03-01", "2026-03-30" })
                 File.WriteAllText(Path.Combine(dir, "OrionConnector-" + date + ".log"), date);
@@ -27,6 +29,7 @@ namespace OrionTests
             string text = File.ReadAllText(tracer.LogFileFullName);
             Assert.Contains(" kept", text);
             Assert.DoesNotContain("dropped", text);
+            Assert.Contains(" no content \n", text.Replace("\r", ""));
             Directory.Delete(dir, true);
         }
     }

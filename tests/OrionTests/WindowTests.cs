@@ -61,6 +61,9 @@ namespace OrionTests
             Assert.Equal("30001", XML.GetValue(xmlDoc, "/config/ARM/OrionPRO/ClientPort"));
             Assert.Equal("9600", XML.GetValue(xmlDoc, "/config/C2000PRN/PORT", 0, "/BaudRate"));
             Assert.Equal("/dev/ttyB", XML.GetValue(xmlDoc, "/config/C2000PRN/PORT", 2, "/ComPort"));
+            // a missing sub-path of two levels is made under the indexed element
+            Assert.True(XML.SetValue(xmlDoc, "/config/C2000PRN/PORT", 1, "/Line/Speed", "4800"));
+            Assert.Equal("4800", XML.GetValue(xmlDoc, "/config/C2000PRN/PORT", 1, "/Line/Speed"));
 
             // a window opened on that file shows it; a row deleted there is removed from the file
             using (Form1 form = new Form1())

@@ -139,6 +139,13 @@ namespace OrionTests
             Assert.Equal(19, partial.Offset);
             Assert.Equal(rest - 1 - 19, partial.Count);
 
+            // a window that starts past the buffer's start ends at offset + size
+            good = ORIONPROMessagePacker.GetFrameInfo(data, 10, rest - 10);
+            Assert.Equal(ORIONPROMessagePacker.FrameType.Good, good.FrameType);
+            Assert.Equal(OnRsEvent.Length, good.Count);
+            partial = ORIONPROMessagePacker.GetFrameInfo(data, 10, rest - 11);
+            Assert.Equal(rest - 1 - 19, partial.Count);
+
             ORIONPROMessagePacker.FrameInfo bad = ORIONPROMessagePacker.GetFrameInfo(data, 0, 18);
             Assert.Equal(ORIONPROMessagePacker.FrameType.Bad, bad.FrameType);
             Assert.Equal(-1, bad.Offset);
