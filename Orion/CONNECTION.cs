@@ -22,13 +22,13 @@ const int stACKNOWLEDGE = 1;
 const int stSEND_PRIORITY_MESSAGE = 2;
 const int stSEND_MESSAGE = 3;
 // Notification codes
-const uint STATUS_GV_NOT_READY = 3221291060u;
-const uint STATUS_GV_NOT_SERIAL_CONNECTIONS_AVAIL = 3221291061u;
-const uint ORION_MESSAGE_SENT = 4099u;
-const uint ORION_MESSAGE_ACK = 4097u;
-const uint ORION_MESSAGE_NOT_RECEIVED = 3221291044u;
-const uint STATUS_END_DRV_OPENCHAN = 1073745950u;
-const uint STATUS_END_DRV_CONNOPENLOST = 1073745951u;
+const uint STATUS_GV_NOT_READY = ResultCode.Message_SendError;
+const uint STATUS_GV_NOT_SERIAL_CONNECTIONS_AVAIL = ResultCode.Message_ConnectError;
+const uint ORION_MESSAGE_SENT = ResultCode.Message_Sent;
+const uint ORION_MESSAGE_ACK = ResultCode.Message_Delivered;
+const uint ORION_MESSAGE_NOT_RECEIVED = ResultCode.Message_Undelivered;
+const uint STATUS_END_DRV_OPENCHAN = ResultCode.ModuleStatus_Connected;
+const uint STATUS_END_DRV_CONNOPENLOST = ResultCode.ModuleStatus_Disconnected;
 // Private properties
 Thread _ConnectionThread = null;
 // Public properties

@@ -551,8 +551,7 @@ namespace Orion
         while(true)
         {
           // WaitAny returns the lowest signalled index, so exit wins over commands and commands
-          // over traffic; 258 is WaitTimeout, which makes the self-test run at least about once
-          // per second.
+          // over traffic; the timeout makes the self-test run at least about once per second.
           switch (WaitHandle.WaitAny(handles,1000,true))
           {
             case 0: // ExitThread
@@ -585,7 +584,7 @@ namespace Orion
               break;
             }
 
-            case 258 :
+            case WaitHandle.WaitTimeout:
             {// Timeout
               ModuleThread_SelfTest();
               break;

@@ -13,13 +13,13 @@ namespace Orion
         public const int MaxBuffSize = 32768;
         public const int DefaultPort = 30000;
 
-        private const uint RES_MESSAGE_DELIVERED = 0x00001001u;
-        private const uint RES_MESSAGE_SENT = 0x00001003u;
-        private const uint RES_ACK_TIMEOUT = 0xC0010024u;
-        private const uint RES_CONNECTION_CLOSED = 0xC0010034u;
-        private const uint RES_CONNECT_ERROR = 0xC0010035u;
-        private const uint RES_CONNECTION_ESTABLISHED = 0x4000101Eu;
-        private const uint RES_CONNECTION_LOST = 0x4000101Fu;
+        private const uint RES_MESSAGE_DELIVERED = ResultCode.Message_Delivered;
+        private const uint RES_MESSAGE_SENT = ResultCode.Message_Sent;
+        private const uint RES_ACK_TIMEOUT = ResultCode.Message_Undelivered;
+        private const uint RES_CONNECTION_CLOSED = ResultCode.Message_SendError;
+        private const uint RES_CONNECT_ERROR = ResultCode.Message_ConnectError;
+        private const uint RES_CONNECTION_ESTABLISHED = ResultCode.ModuleStatus_Connected;
+        private const uint RES_CONNECTION_LOST = ResultCode.ModuleStatus_Disconnected;
 
         public OrionPRO ParentModule = null;
         public volatile bool Connected = false;

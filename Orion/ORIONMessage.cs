@@ -360,7 +360,7 @@ namespace Orion
 				case ORIONMessage.TYPE.PARTS_REQUEST:
 				case ORIONMessage.TYPE.TIME_REQUEST:
 				case ORIONMessage.TYPE.SERVER_REQUEST:
-					Content = new byte[36];
+					Content = new byte[HEADER.Length];
 					break;
 				case ORIONMessage.TYPE.PART_CONTROL:
 					Content = new byte[52];
@@ -569,7 +569,7 @@ namespace Orion
 						break;
 
 					case ORIONMessage.TYPE.CLIENT_ACK:
-						if (Content.Length == 36)
+						if (Content.Length == HEADER.Length)
 						{
 
 							return true;
@@ -577,7 +577,7 @@ namespace Orion
 						break;
 
 					case ORIONMessage.TYPE.PARTS_REQUEST:
-						if (Content.Length == 36)
+						if (Content.Length == HEADER.Length)
 						{
 
 							return true;
@@ -607,7 +607,7 @@ namespace Orion
 						break;
 
 					case ORIONMessage.TYPE.TIME_REQUEST:
-						if (Content.Length == 36)
+						if (Content.Length == HEADER.Length)
 						{
 
 							return true;
@@ -623,7 +623,7 @@ namespace Orion
 						break;
 
 					case ORIONMessage.TYPE.SERVER_REQUEST:
-						if (Content.Length == 36)
+						if (Content.Length == HEADER.Length)
 						{
 
 							return true;
