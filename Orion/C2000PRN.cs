@@ -384,14 +384,12 @@ namespace Orion
 		
 		public byte[] ToBytes(string text)
 		{
-			byte[] buff = null;
 			try
 			{
 				// Code page 866 must be available to Encoding.GetEncoding, or an exception is
 				// thrown. On any failure an empty array is returned, so callers send nothing
 				// rather than catching.
-				buff = Encoding.GetEncoding(866).GetBytes(text);		// 866= DOS Cyrillic
-				return buff;
+				return Encoding.GetEncoding(866).GetBytes(text);		// 866= DOS Cyrillic
 			}
 			catch (Exception)
 			{
@@ -824,8 +822,7 @@ namespace Orion
 			try
 			{
 				// чтение данных из COM-порта
-				int lenn = _Port.Read(buff, offset, len);
-				return lenn;
+				return _Port.Read(buff, offset, len);
 			}
 			catch (Exception)
 			{

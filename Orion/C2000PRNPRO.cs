@@ -174,16 +174,14 @@ namespace Orion
 			{
 				case MessageType.KEEP_ALIVE_ORION:
 				{
-					text = TemplateLine;
-					return text;
+					return TemplateLine;
 				}
 				case MessageType.MESSAGE_ARM_ORION:
 				{
 					text = TemplateLine;
-					int eventCode = 0;
 					// Throws if EVENT is missing, because Get returns an empty string and
 					// Convert.ToInt32 cannot parse it.
-					eventCode = Convert.ToInt32(_msg.Get("EVENT").ToString());
+					int eventCode = Convert.ToInt32(_msg.Get("EVENT").ToString());
 					string eventType;
 					switch (eventCode)
 					{
@@ -258,7 +256,7 @@ namespace Orion
 						{
 							string person = _msg.Get("IDPERSON").ToString();
 							if (person != "")
-								SStr.ReplaceLeftAlign(ref text, "№ ПАРОЛЯ: " + person.ToString(), 63, 16);
+								SStr.ReplaceLeftAlign(ref text, "№ ПАРОЛЯ: " + person, 63, 16);
 							else
 								SStr.ReplaceLeftAlign(ref text, "№ ПАРОЛЯ: НЕТ", 63, 16);
 							break;
@@ -279,13 +277,11 @@ namespace Orion
 
 		public byte[] ToBytes(string text)
 		{
-			byte[] bytes = null;
             try
             {
 				// Code page 866 is the Cyrillic DOS page the printer expects; on any encoding
 				// failure an empty array is returned instead of throwing.
-				bytes = Encoding.GetEncoding(866).GetBytes(text);
-				return bytes;
+				return Encoding.GetEncoding(866).GetBytes(text);
             }
 			catch (Exception)
 			{ };

@@ -353,16 +353,12 @@ public void ReceiveCallback(IAsyncResult result)
 // ConnectionThread
 void ConnectionThread()
 {
-	WaitHandle[] WaitArrayEvent;
-	
 	WaitHandle[] arrayEvent = {
 		_ThreadExitEvent,
 		_ConnectEvent,
 		_SendPriorityMessageEvent,
 		_SendMessageEvent
 		};
-
-	WaitArrayEvent = arrayEvent;
 	
 	try
 	{
@@ -373,7 +369,7 @@ void ConnectionThread()
 			// WaitAny returns the lowest signalled index, so exit wins over connect, connect over
 			// priority sends and priority sends over normal sends. The st* constants must match
 			// the order of arrayEvent.
-			switch(WaitHandle.WaitAny(WaitArrayEvent, _IdleTimeOut, true))
+			switch(WaitHandle.WaitAny(arrayEvent, _IdleTimeOut, true))
 			{
 			case stEXIT:
 				repeat = false;
@@ -550,18 +546,14 @@ void ConnectionThread_SendMessage()
 
 Boolean WaitAcknowledge(int timeout)
 {
-	WaitHandle[] WaitArrayEvent;
-	
 	WaitHandle[] arrayEvent = {
 		_ThreadExitEvent,
 		_AckReceivedEvent,
 		_SendPriorityMessageEvent
 		};
 
-	WaitArrayEvent = arrayEvent;
-
 	// Wait acknowledge
-	switch(WaitHandle.WaitAny(WaitArrayEvent, timeout, true))
+	switch(WaitHandle.WaitAny(arrayEvent, timeout, true))
 	{
 	case stEXIT:		// Close
 		break;
@@ -583,8 +575,6 @@ Boolean WaitAcknowledgeDeadlock(int timeout)
 {
 	ConnectionThread_DebugMessage("Acknowledge deadlock detected");
 
-	WaitHandle[] WaitArrayEvent;
-	
 	// Ticks count 100 ns units, so dividing by 10000 gives ms; for example 250,000,000 ticks =
 	// 25000 ms, the default AcknowledgeTimeOut.
 	Int64 timecount = DateTime.Now.Ticks;
@@ -600,10 +590,8 @@ Boolean WaitAcknowledgeDeadlock(int timeout)
 			_SendPriorityMessageEvent
 			};
 	
-		WaitArrayEvent = arrayEvent;
-	
 		// Wait acknowledge
-		switch(WaitHandle.WaitAny(WaitArrayEvent, (int)(timeout - currcount), true))
+		switch(WaitHandle.WaitAny(arrayEvent, (int)(timeout - currcount), true))
 		{
 		case stEXIT:		// Close
 			return false;
@@ -916,9 +904,8 @@ public static Boolean OpenOutgoingConnection(Module _parent, Message _msg, strin
 				{
 					DateTime tmc = DateTime.MaxValue;
 
-					foreach(CONNECTION cnc in Connections)
+					foreach(CONNECTION cm in Connections)
 					{
-						var cm = cnc as CONNECTION;
 						if(cm.RemoteIP == "")
 						{
 							if(cm.LastTime < tmc)
@@ -933,9 +920,8 @@ public static Boolean OpenOutgoingConnection(Module _parent, Message _msg, strin
 					{
 						tmc = DateTime.MaxValue;
 					
-						foreach(CONNECTION cnc in Connections)
+						foreach(CONNECTION cm in Connections)
 						{
-							var cm = cnc as CONNECTION;
 							if(cm.LastTime < tmc)
 							{
 								tmc = cm.LastTime;
@@ -985,9 +971,8 @@ public static Boolean OpenIncomingConnection(Module _parent, Socket _socket, int
 		{
 			DateTime tm = DateTime.MaxValue;
 
-			foreach(CONNECTION cnc in Connections)
+			foreach(CONNECTION cm in Connections)
 			{
-				var cm = cnc as CONNECTION;
 				if(cm.RemoteIP == "")
 				{
 					if(cm.LastTime < tm)
@@ -1002,9 +987,8 @@ public static Boolean OpenIncomingConnection(Module _parent, Socket _socket, int
 			{
 				tm = DateTime.MaxValue;
 			
-				foreach(CONNECTION cnc in Connections)
+				foreach(CONNECTION cm in Connections)
 				{
-					var cm = cnc as CONNECTION;
 					if(cm.LastTime < tm)
 					{
 						tm = cm.LastTime;
@@ -1031,10 +1015,8 @@ public static void CloseIncomingConnections(string _remoteIP)
 {
 	lock(Connections)
 	{
-		foreach(CONNECTION cnc in Connections)
+		foreach(CONNECTION cn in Connections)
 		{
-			var cn = cnc as CONNECTION;
-			
 			if(cn.Direction == DIRECTION.INCOMING)
 					if(cn.RemoteIP == _remoteIP)
 						cn._ThreadExitEvent.Set();
@@ -1062,11 +1044,9 @@ public static Message GetConnectionsInfo()
 		
 		for(int i=0; i<Connections.Count; i++)
 		{
-			string info="";
+			string info = (i+1).ToString() + " ";
 	
-			info = (i+1).ToString() + " ";
-	
-			info += ((CONNECTION.DIRECTION)Connections[i].Direction).ToString();
+			info += Connections[i].Direction.ToString();
 			
 			info += " (RemoteIP: " + Connections[i].RemoteIP + ":" + Connections[i].RemotePort.ToString();
 			
@@ -1091,18 +1071,16 @@ public static void StopConnections(string _remoteIP)
 
 	lock(Connections)
 	{
-		foreach(CONNECTION cnc in Connections)
+		foreach(CONNECTION cn in Connections)
 		{
-			CONNECTION cn = cnc as CONNECTION;
 			if(cn.RemoteIP == _remoteIP)
 				cn_list.Add(cn);
 		}
 	}
 	
 	// For clear
-	foreach(CONNECTION cnc in cn_list)
+	foreach(CONNECTION cn in cn_list)
 	{
-		var cn = cnc as CONNECTION;
 		cn.Stop();
 	}
 }
@@ -1118,9 +1096,8 @@ public static void StopAllConnections()
 	}
 	
 	// For clear
-	foreach(CONNECTION cnc in cn_list)
+	foreach(CONNECTION cn in cn_list)
 	{
-		var cn = cnc as CONNECTION;
 		cn.Stop();
 	}
 }

@@ -141,8 +141,8 @@ namespace Orion
 			{
 				_msg.Type = MessageType.MESSAGE_ARM_ORION;
 				_msg.Set("OrionType", (uint)orionMsg.Type);
-				_msg.Set("Counter", (uint)orionMsg.Header.Counter);
-				_msg.Set("IPAddress", (uint)orionMsg.Header.IPAddress);
+				_msg.Set("Counter", orionMsg.Header.Counter);
+				_msg.Set("IPAddress", orionMsg.Header.IPAddress);
 				foreach (DictionaryEntry param in orionMsg.Params)
 					_msg.Set(param.Key.ToString(), param.Value);
 

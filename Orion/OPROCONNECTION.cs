@@ -355,7 +355,7 @@ namespace Orion
                 {
                     if (SendAckBuff.Count > 0)
                     {
-                        msg = (Message)SendAckBuff[0];
+                        msg = SendAckBuff[0];
                         SendAckBuff.RemoveAt(0);
                     }
                     // The event is a ManualResetEvent, so it stays signalled until the queue is
@@ -391,7 +391,7 @@ namespace Orion
                 {
                     if (SendBuff.Count > 0)
                     {
-                        msg = (Message)SendBuff[0];
+                        msg = SendBuff[0];
                         SendBuff.RemoveAt(0);
                     }
                     if (SendBuff.Count == 0)
@@ -645,7 +645,7 @@ namespace Orion
                 {
                     if (SendBuff.Count > 0)
                     {
-                        msg = (Message)SendBuff[0];
+                        msg = SendBuff[0];
                         SendBuff.RemoveAt(0);
                     }
                     if (SendBuff.Count == 0)

@@ -143,7 +143,7 @@ namespace Orion
             {
                 IPEndPoint _iPEndPoint = new IPEndPoint(IPAddress.Parse(_localIP), _port);
                 _serverSocket = new Socket(_iPEndPoint.Address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-                _serverSocket.Bind((EndPoint)_iPEndPoint);
+                _serverSocket.Bind(_iPEndPoint);
                 // A backlog of int.MaxValue asks for the largest queue the OS allows. The OS trims
                 // it to its own limit.
                 _serverSocket.Listen(int.MaxValue);
@@ -484,9 +484,8 @@ namespace Orion
                         {
                             //ищем самое старое соединение для закрытия
                             DateTime _time = DateTime.MaxValue;
-                            foreach (OPROCONNECTION cn in Connections)
+                            foreach (OPROCONNECTION _cn in Connections)
                             {//сначала ищем среди входящих (без адреса)
-                                OPROCONNECTION _cn = cn;
                                 if (_cn.RemoteIP == "") if (_cn.LastTime < _time)
                                     {
                                         _time = _cn.LastTime;
@@ -496,9 +495,8 @@ namespace Orion
                             if (openedCn == null)//если входящих нет, ищем любое самое старое
                             {
                                 _time = DateTime.MaxValue;
-                                foreach (OPROCONNECTION cn in Connections)
+                                foreach (OPROCONNECTION _cn in Connections)
                                 {
-                                    OPROCONNECTION _cn = cn;
                                     if (_cn.LastTime < _time)
                                     {
                                         _time = _cn.LastTime;
@@ -542,9 +540,8 @@ namespace Orion
                     {
                         //ищем самое старое соединение для закрытия
                         DateTime _time = DateTime.MaxValue;
-                        foreach (OPROCONNECTION l_cn in Connections)
+                        foreach (OPROCONNECTION _cn in Connections)
                         {
-                            OPROCONNECTION _cn = l_cn;
                             if (_cn.RemoteIP == "") if (_cn.LastTime < _time)
                                 {
                                     _time = _cn.LastTime;
@@ -554,9 +551,8 @@ namespace Orion
                         if (openedCn == null)//если входящих нет, ищем любое самое старое
                         {
                             _time = DateTime.MaxValue;
-                            foreach (OPROCONNECTION l_cn in Connections)
+                            foreach (OPROCONNECTION _cn in Connections)
                             {
-                                OPROCONNECTION _cn = l_cn;
                                 if (_cn.LastTime < _time)
                                 {
                                     _time = _cn.LastTime;
@@ -581,16 +577,14 @@ namespace Orion
             List<OPROCONNECTION> _l = new List<OPROCONNECTION>();
             lock (Connections)
             {
-                foreach (OPROCONNECTION i in Connections)
+                foreach (OPROCONNECTION _cn in Connections)
                 {
-                    OPROCONNECTION _cn = i;
                     if (_cn.Direction == OPROCONNECTION.DIRECTION.INCOMING) if (_cn.RemoteIP == _remoteIP)
                             _l.Add(_cn);
                 }
             }
-            foreach (OPROCONNECTION i in _l)
+            foreach (OPROCONNECTION _cn in _l)
             {
-                OPROCONNECTION _cn = i;
                 _cn.Stop();
             }
         }
@@ -608,15 +602,13 @@ namespace Orion
             List<OPROCONNECTION> _l = new List<OPROCONNECTION>();
             lock (Connections)
             {
-                foreach (OPROCONNECTION i in Connections)
+                foreach (OPROCONNECTION _cn in Connections)
                 {
-                    OPROCONNECTION _cn = i;
                     if (_cn.RemoteIP == _remoteIP) _l.Add(_cn);//добавляем в временный список
                 }
             }
-            foreach (OPROCONNECTION i in _l)//закрываем соединения в временном списке
+            foreach (OPROCONNECTION _cn in _l)//закрываем соединения в временном списке
             {
-                OPROCONNECTION _cn = i;
                 _cn.Stop();
             }
         }
@@ -631,11 +623,10 @@ namespace Orion
                 _list = new OPROCONNECTION[Connections.Count];
                 Connections.CopyTo(_list);
             }
-            OPROCONNECTION[] _l_cn = _list;//закрытие соединение не в lock
-            for (int i = 0; i < _l_cn.Length; i++)
+            //закрытие соединение не в lock
+            for (int i = 0; i < _list.Length; i++)
             {
-                OPROCONNECTION _cn = _l_cn[i];
-                _cn.Stop();
+                _list[i].Stop();
             }
         }
         private void ModuleThread_SetSubscribed(bool _subscribed)

@@ -110,8 +110,7 @@ namespace Orion {
 		/// unknown code, and the first match if two constants share a value.
 		/// </summary>
 		public static string GetCodeName(uint code) {
-			Type _type = (typeof(ResultCode));
-			FieldInfo[] fields = _type.GetFields(BindingFlags.Static | BindingFlags.Public);
+			FieldInfo[] fields = typeof(ResultCode).GetFields(BindingFlags.Static | BindingFlags.Public);
 			foreach (FieldInfo field in fields) {
 				if (field.FieldType != typeof(uint))
 					continue;
@@ -125,8 +124,7 @@ namespace Orion {
 		/// bases therefore return "" even when the code matches them.
 		/// </summary>
 		public static string GetCodeText(uint code) {
-			Type _type = (typeof(ResultCode));
-			FieldInfo[] fields = _type.GetFields(BindingFlags.Static | BindingFlags.Public);
+			FieldInfo[] fields = typeof(ResultCode).GetFields(BindingFlags.Static | BindingFlags.Public);
 			foreach (FieldInfo field in fields) {
 				if (field.FieldType != typeof(uint))
 					continue;
