@@ -115,7 +115,7 @@ namespace Orion
 		/// </summary>
 		private MsgV12Type GetMsgV12xType(SStr data)
 		{
-			SStr sstr, fld1, fld2;
+			SStr addr, zone, device;
 			switch (data.Count)
 			{
 			case 3:
@@ -123,10 +123,10 @@ namespace Orion
 				if (SStr.TestInt(data.GetField(1)))
 					return MsgV12Type.Type1;
 				// Type3
-				sstr = SStr.GetFields(data.GetField(1), SStr.group_A9);
+				addr = SStr.GetFields(data.GetField(1), SStr.group_A9);
 				// Both sides of field 1 must be integers and a '/' must be present. A plain
 				// integer in field 1 was already taken as Type1 above.
-				if (sstr.Count == 2 && SStr.TestInt(sstr.GetField(0)) && SStr.TestInt(sstr.GetField(1)) && data.GetField(1).Contains("/"))
+				if (addr.Count == 2 && SStr.TestInt(addr.GetField(0)) && SStr.TestInt(addr.GetField(1)) && data.GetField(1).Contains("/"))
 					return MsgV12Type.Type3;
 				break;
 
@@ -135,26 +135,26 @@ namespace Orion
 				if (SStr.TestInt(data.GetField(1)))
 					return MsgV12Type.Type1;
 				// Type4
-				sstr = SStr.GetFields(data.GetField(1), SStr.group_A9);
+				addr = SStr.GetFields(data.GetField(1), SStr.group_A9);
 				// Type4 is field 1 as "a/b" plus an integer in field 2. It is tested before Type5,
 				// so a 4-field message matching both becomes Type4.
-				if (sstr.Count == 2 && SStr.TestInt(sstr.GetField(0)) && SStr.TestInt(sstr.GetField(1)) && data.GetField(1).Contains("/") && SStr.TestInt(data.GetField(2)))
+				if (addr.Count == 2 && SStr.TestInt(addr.GetField(0)) && SStr.TestInt(addr.GetField(1)) && data.GetField(1).Contains("/") && SStr.TestInt(data.GetField(2)))
 					return MsgV12Type.Type4;
 				// Type5
-				fld1 = SStr.GetFields(data.GetField(2), SStr.group_A9);
-				fld2 = SStr.GetFields(data.GetField(3), SStr.group_A9);
+				zone = SStr.GetFields(data.GetField(2), SStr.group_A9);
+				device = SStr.GetFields(data.GetField(3), SStr.group_A9);
 				// The labels "ШС" and "Прибор" must match exactly, including case and Cyrillic
 				// letters.
-				if (fld1.GetField(0) == "ШС" && SStr.TestInt(fld1.GetField(1)) && (fld2.GetField(0) == "Прибор" && SStr.TestInt(fld2.GetField(1))) && data.GetField(1).Contains("/"))
+				if (zone.GetField(0) == "ШС" && SStr.TestInt(zone.GetField(1)) && (device.GetField(0) == "Прибор" && SStr.TestInt(device.GetField(1))) && data.GetField(1).Contains("/"))
 					return MsgV12Type.Type5;
 				break;
 			case 5:
 				// Type2
-				fld1 = SStr.GetFields(data.GetField(3), SStr.group_A9);
-				fld2 = SStr.GetFields(data.GetField(4), SStr.group_A9);
+				zone = SStr.GetFields(data.GetField(3), SStr.group_A9);
+				device = SStr.GetFields(data.GetField(4), SStr.group_A9);
 				// Type2 needs an integer in field 2, "ШС n" in field 3 and "Прибор n" in field 4.
 				// In its row the device number is printed before the loop number.
-				if (fld1.GetField(0) == "ШС" && SStr.TestInt(fld1.GetField(1)) && (fld2.GetField(0) == "Прибор" && SStr.TestInt(fld2.GetField(1))) && data.GetField(1).Contains("/") && SStr.TestInt(data.GetField(2)))
+				if (zone.GetField(0) == "ШС" && SStr.TestInt(zone.GetField(1)) && (device.GetField(0) == "Прибор" && SStr.TestInt(device.GetField(1))) && data.GetField(1).Contains("/") && SStr.TestInt(data.GetField(2)))
 					return MsgV12Type.Type2;
 				break;
 			}
@@ -209,17 +209,18 @@ namespace Orion
 					break;
 
 				case ORIONMessage.TYPE.EVENT:
-					SStr d = SStr.GetFields(_msg.Get("EventText").ToString(), SStr.group_All);
+					SStr data = SStr.GetFields(_msg.Get("EventText").ToString(), SStr.group_All);
+					SStr addr, zone, device;
 
-					string s2 = TemplateLine;
-					string c2000text = GetC2000Text(d.GetField(0));
+					string text = TemplateLine;
+					string c2000text = GetC2000Text(data.GetField(0));
 					// Uses local time at formatting, not the event's own time. The result is 14
 					// characters, e.g. "09.02 13:36:05", which exactly fills columns 1–14.
 					string datetimetext = DateTime.Now.ToString("dd.MM HH:mm:ss");
 					// Unknown event text falls out of the switch and reaches the final return "",
 					// so it is not printed.
 					if (c2000text != "")
-						switch (GetMsgV12xType(d))
+						switch (GetMsgV12xType(data))
 						{
 						case MsgV12Type.Type0:
 							// формат не поддерживается
@@ -227,27 +228,27 @@ namespace Orion
 						case MsgV12Type.Type1:
 							//Дата   Время |   Событие      |Прибор |Раздел (№ и название)|  Пользователь  |
 							//  09.02 13:36 ОБРЫВ ШС          046   C0  42                                 
-							SStr.ReplaceLeftAlign(ref s2, datetimetext, 1, 14);
+							SStr.ReplaceLeftAlign(ref text, datetimetext, 1, 14);
 							// Column layout after the date: event 16–31, device 33–35, '/' at 36,
 							// loop/state 37–39, partition number 41–44, partition name 46–61, user
 							// 63–78.
-							SStr.ReplaceLeftAlign(ref s2, c2000text, 16, 16);
+							SStr.ReplaceLeftAlign(ref text, c2000text, 16, 16);
 							// пропущен <part> 0
-							SStr.ReplaceRightAlign(ref s2, "0", 33, 3);
+							SStr.ReplaceRightAlign(ref text, "0", 33, 3);
 							// пропущен <state> С0
-							SStr.ReplaceLeftAlign(ref s2, "C0", 37, 3);
+							SStr.ReplaceLeftAlign(ref text, "C0", 37, 3);
 							// заполнение <object>
-							SStr.ReplaceRightAlign(ref s2, d.GetFieldTrim(1, ' '), 41, 4);
+							SStr.ReplaceRightAlign(ref text, data.GetFieldTrim(1, ' '), 41, 4);
 							// заполнение <zone_name>
-							SStr.ReplaceLeftAlign(ref s2, d.GetFieldTrim(2, ' '), 46, 16);
+							SStr.ReplaceLeftAlign(ref text, data.GetFieldTrim(2, ' '), 46, 16);
 							// заполнение <par_n> следующего в списке числа
 							{
 								// Field 3 holds the user part. Its first integer token is printed
 								// as the password number. With no integer, the raw field is
 								// printed instead. With no field, "НЕТ" is printed.
-								if (d.GetField(3) != "")
+								if (data.GetField(3) != "")
 								{
-									SStr list = SStr.GetFields(d.GetField(3), SStr.group_A9);
+									SStr list = SStr.GetFields(data.GetField(3), SStr.group_A9);
 									int number = -1;
 									for (int i = 0; i < list.Count; ++i)
 										if (SStr.TestInt(list.GetField(i)))
@@ -256,74 +257,74 @@ namespace Orion
 											break;
 										}
 									if (number != -1)
-										SStr.ReplaceLeftAlign(ref s2, "№ ПАРОЛЯ: " + number, 63, 16);
+										SStr.ReplaceLeftAlign(ref text, "№ ПАРОЛЯ: " + number, 63, 16);
 									else
-										SStr.ReplaceLeftAlign(ref s2, d.GetFieldTrim(3, ' '), 63, 16);
+										SStr.ReplaceLeftAlign(ref text, data.GetFieldTrim(3, ' '), 63, 16);
 								}
 								else
-									SStr.ReplaceLeftAlign(ref s2, "№ ПАРОЛЯ: НЕТ", 63, 16);
+									SStr.ReplaceLeftAlign(ref text, "№ ПАРОЛЯ: НЕТ", 63, 16);
 							}
-							AddHeader(ref s2);	// добавление заглавия таблицы
-							return s2;
+							AddHeader(ref text);	// добавление заглавия таблицы
+							return text;
 
 						case MsgV12Type.Type2:
 							//Дата   Время |   Событие      |Прибор |Раздел (№ и название)|  Пользователь  |
 							//  09.02 13:35 ВОССТАНОВЛ. ШС    140 1 C0  2
-							SStr.ReplaceLeftAlign(ref s2, datetimetext, 1, 14);
-							SStr.ReplaceLeftAlign(ref s2, c2000text, 16, 16);
-							SStr tmp23 = SStr.GetFields(d.GetField(3), SStr.group_A9);
-							SStr tmp24 = SStr.GetFields(d.GetField(4), SStr.group_A9);
+							SStr.ReplaceLeftAlign(ref text, datetimetext, 1, 14);
+							SStr.ReplaceLeftAlign(ref text, c2000text, 16, 16);
+							zone = SStr.GetFields(data.GetField(3), SStr.group_A9);
+							device = SStr.GetFields(data.GetField(4), SStr.group_A9);
 							// The device number comes from "Прибор n" (field 4) and the loop
 							// number from "ШС n" (field 3). For "… ШС 1 Прибор 140" this prints
 							// "140/1".
-							SStr.ReplaceRightAlign(ref s2, tmp24.GetField(1), 33, 3);
-							SStr.ReplaceLeftAlign(ref s2, "/", 36, 1);
-							SStr.ReplaceLeftAlign(ref s2, tmp23.GetField(1), 37, 3);
-							SStr.ReplaceRightAlign(ref s2, d.GetFieldTrim(2, ' '), 41, 4);
-							AddHeader(ref s2);	// добавление заглавия таблицы
-							return s2;
+							SStr.ReplaceRightAlign(ref text, device.GetField(1), 33, 3);
+							SStr.ReplaceLeftAlign(ref text, "/", 36, 1);
+							SStr.ReplaceLeftAlign(ref text, zone.GetField(1), 37, 3);
+							SStr.ReplaceRightAlign(ref text, data.GetFieldTrim(2, ' '), 41, 4);
+							AddHeader(ref text);	// добавление заглавия таблицы
+							return text;
 
 						case MsgV12Type.Type3:
 							//Дата   Время |   Событие      |Прибор |Раздел (№ и название)|  Пользователь  |
 							//  09.02 13:38 ВЗЯТ ШС            085 C0  
-							SStr.ReplaceLeftAlign(ref s2, datetimetext, 1, 14);
-							SStr.ReplaceLeftAlign(ref s2, c2000text, 16, 16);
-							SStr tmp31 = SStr.GetFields(d.GetField(1), SStr.group_A9);
+							SStr.ReplaceLeftAlign(ref text, datetimetext, 1, 14);
+							SStr.ReplaceLeftAlign(ref text, c2000text, 16, 16);
+							addr = SStr.GetFields(data.GetField(1), SStr.group_A9);
 							// Field 1 "85/3" is split into device 85 (right-aligned) and loop 3
 							// after the '/'.
-							SStr.ReplaceRightAlign(ref s2, tmp31.GetField(0), 33, 3);
-							SStr.ReplaceLeftAlign(ref s2, "/", 36, 1);
-							SStr.ReplaceLeftAlign(ref s2, tmp31.GetField(1), 37, 3);
-							AddHeader(ref s2);
-							return s2;
+							SStr.ReplaceRightAlign(ref text, addr.GetField(0), 33, 3);
+							SStr.ReplaceLeftAlign(ref text, "/", 36, 1);
+							SStr.ReplaceLeftAlign(ref text, addr.GetField(1), 37, 3);
+							AddHeader(ref text);
+							return text;
 
 						case MsgV12Type.Type4:
 							//Дата   Время |   Событие      |Прибор |Раздел (№ и название)|  Пользователь  |
 							//  09.02 13:39 НЕВЗЯТИЕ          0 / 1   1                    
-							SStr.ReplaceLeftAlign(ref s2, datetimetext, 1, 14);
-							SStr.ReplaceLeftAlign(ref s2, c2000text, 16, 16);
-							SStr tmp28 = SStr.GetFields(d.GetField(1), SStr.group_A9);
-							SStr.ReplaceRightAlign(ref s2, tmp28.GetField(0), 33, 3);
-							SStr.ReplaceLeftAlign(ref s2, "/", 36, 1);		// "/"
-							SStr.ReplaceLeftAlign(ref s2, tmp28.GetField(1), 37, 3);
-							SStr.ReplaceRightAlign(ref s2, d.GetFieldTrim(2, ' '), 41, 4);
-							AddHeader(ref s2);
-							return s2;
+							SStr.ReplaceLeftAlign(ref text, datetimetext, 1, 14);
+							SStr.ReplaceLeftAlign(ref text, c2000text, 16, 16);
+							addr = SStr.GetFields(data.GetField(1), SStr.group_A9);
+							SStr.ReplaceRightAlign(ref text, addr.GetField(0), 33, 3);
+							SStr.ReplaceLeftAlign(ref text, "/", 36, 1);		// "/"
+							SStr.ReplaceLeftAlign(ref text, addr.GetField(1), 37, 3);
+							SStr.ReplaceRightAlign(ref text, data.GetFieldTrim(2, ' '), 41, 4);
+							AddHeader(ref text);
+							return text;
 
 						case MsgV12Type.Type5:
 							//Дата   Время |   Событие      |Прибор |Раздел (№ и название)|  Пользователь  |
 							//  09.02 17:11 ЗАПРОС СНЯТИЯ      039 C0                   
-							SStr.ReplaceLeftAlign(ref s2, datetimetext, 1, 14);
-							SStr.ReplaceLeftAlign(ref s2, c2000text, 16, 16);
-							SStr tmp37 = SStr.GetFields(d.GetField(2), SStr.group_A9);
-							SStr tmp37a = SStr.GetFields(d.GetField(3), SStr.group_A9);
+							SStr.ReplaceLeftAlign(ref text, datetimetext, 1, 14);
+							SStr.ReplaceLeftAlign(ref text, c2000text, 16, 16);
+							zone = SStr.GetFields(data.GetField(2), SStr.group_A9);
+							device = SStr.GetFields(data.GetField(3), SStr.group_A9);
 							// As in Type2, the "Прибор" field gives the device number and the "ШС"
 							// field gives the loop number, here at fields 3 and 2.
-							SStr.ReplaceRightAlign(ref s2, tmp37a.GetField(1), 33, 3);
-							SStr.ReplaceLeftAlign(ref s2, "/", 36, 1);
-							SStr.ReplaceLeftAlign(ref s2, tmp37.GetField(1), 37, 3);
-							AddHeader(ref s2);
-							return s2;
+							SStr.ReplaceRightAlign(ref text, device.GetField(1), 33, 3);
+							SStr.ReplaceLeftAlign(ref text, "/", 36, 1);
+							SStr.ReplaceLeftAlign(ref text, zone.GetField(1), 37, 3);
+							AddHeader(ref text);
+							return text;
 						}
 					break;
 

@@ -63,7 +63,7 @@ ManualResetEvent _SendPriorityMessageEvent = new ManualResetEvent(false);
 AutoResetEvent _AckReceivedEvent= new AutoResetEvent(false);
 AutoResetEvent _ConnectEvent = new AutoResetEvent(false);
 ManualResetEvent _ThreadExitEvent = new ManualResetEvent(false);
-ManualResetEvent _ReceiveTreadExitEvent = new ManualResetEvent(true);
+ManualResetEvent _ReceiveThreadExitEvent = new ManualResetEvent(true);
 
 public CONNECTION(Module _parentModule, Socket _socket, DIRECTION _direction, string _remoteIP, int _remotePort, int _restoreConnectionTime, int _keepAliveTime, int _acknowledgeTimeOut)
 {
@@ -142,7 +142,7 @@ public Boolean Start()
 	_AckReceivedEvent.Reset();
 	// The event starts set because no receive is running yet; Stop would otherwise block up to 5
 	// s.
-	_ReceiveTreadExitEvent.Set();
+	_ReceiveThreadExitEvent.Set();
 	_ConnectWaitTimeOut = 0;
 	OutCounter = 0;
 	
@@ -209,7 +209,7 @@ public void Stop()
 				_ConnectionThread.Join(5000);
 			}
 		
-		_ReceiveTreadExitEvent.WaitOne(5000, true);
+		_ReceiveThreadExitEvent.WaitOne(5000, true);
 		
 		_ConnectionThread = null;
 	}
@@ -347,7 +347,7 @@ public void ReceiveCallback(IAsyncResult result)
 		
 	// Setting this lets Stop stop waiting; it stays reset for the whole time a BeginReceive is
 	// pending.
-	_ReceiveTreadExitEvent.Set();
+	_ReceiveThreadExitEvent.Set();
 }
 
 // ConnectionThread
@@ -684,7 +684,7 @@ void ConnectionThread_Connect()
 			
 			// Reset only after BeginReceive succeeded; if it throws, the event stays set and Stop
 			// does not wait for a receive that never started.
-			_ReceiveTreadExitEvent.Reset();
+			_ReceiveThreadExitEvent.Reset();
 
 			// Reset output counter
 			OutCounter = 0;
@@ -730,7 +730,7 @@ void ConnectionThread_Connect()
 		
 			Socket.BeginReceive(Buffer, 0, Buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), this);
 			
-			_ReceiveTreadExitEvent.Reset();
+			_ReceiveThreadExitEvent.Reset();
 		
 			return;
 		}

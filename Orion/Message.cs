@@ -20,7 +20,7 @@ namespace Orion
 	}
 	#endregion
 
-	#region Класс ORIONMsgPack
+	#region Класс MessagePacker
 	[ComVisible(false)]
 	static public class MessagePacker
 	{
@@ -646,13 +646,13 @@ namespace Orion
 			int end = _offset + _len;
 			if (end > _src.Length)
 				end = _src.Length;
-			string format = String.Format("[{0:X2}", _src[start++]);
+			string hex = String.Format("[{0:X2}", _src[start++]);
 			while (start < end)
 			{
-				format += String.Format(" {0:X2}", _src[start++]);
+				hex += String.Format(" {0:X2}", _src[start++]);
 			}
-			format += "]";
-			return format;
+			hex += "]";
+			return hex;
 		}
 	}
 	#endregion

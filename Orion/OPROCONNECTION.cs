@@ -54,7 +54,7 @@ namespace Orion
         private AutoResetEvent _AckReceivedEvent = new AutoResetEvent(false);
         private AutoResetEvent _ConnectEvent = new AutoResetEvent(false);
         private ManualResetEvent _ThreadExitEvent = new ManualResetEvent(false);
-        private ManualResetEvent _ReceiveTreadExitEvent = new ManualResetEvent(true);
+        private ManualResetEvent _ReceiveThreadExitEvent = new ManualResetEvent(true);
 
         public OPROCONNECTION(OrionPRO _parentModule, Socket _socket, DIRECTION _direction, string _remoteIP, int _remotePort, int _restoreConnectionTime, int _keepAliveTime, int _acknowledgeTimeOut)
         {
@@ -139,7 +139,7 @@ namespace Orion
             _ConnectEvent.Set();
             _AckReceivedEvent.Reset();
             // Set so that Stop does not wait when no receive has been started.
-            _ReceiveTreadExitEvent.Set();
+            _ReceiveThreadExitEvent.Set();
             _ConnectWaitTimeOut = 0;
 
             // With no local address configured, the first IPv4 address of this host is used; if
@@ -205,7 +205,7 @@ namespace Orion
                     }
                 // Waits for the receive callback to finish, which happens after the socket is
                 // closed or the peer disconnects.
-                _ReceiveTreadExitEvent.WaitOne(5000, true);
+                _ReceiveThreadExitEvent.WaitOne(5000, true);
                 _ConnectionThread = null;
             }
             if (Socket != null)
@@ -295,7 +295,7 @@ namespace Orion
             ConnectionThread_CloseSocket(RES_CONNECTION_CLOSED);
             // Signals Stop, which waits up to 5 seconds on this event for the receive chain to
             // end.
-            _ReceiveTreadExitEvent.Set();
+            _ReceiveThreadExitEvent.Set();
         }
 
         private void ConnectionThread()
@@ -560,7 +560,7 @@ namespace Orion
                         Socket.BeginReceive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), null);
                         // Reset only once a receive is pending; Start sets this event so Stop does
                         // not wait when no receive is running.
-                        _ReceiveTreadExitEvent.Reset();
+                        _ReceiveThreadExitEvent.Reset();
                         ConnectionThread_SetConnected(true);
                     }
                     catch (Exception)
@@ -596,7 +596,7 @@ namespace Orion
                             ConnectionThread_SetConnected(true);
                         }
                         Socket.BeginReceive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), this);
-                        _ReceiveTreadExitEvent.Reset();
+                        _ReceiveThreadExitEvent.Reset();
                     }
                     catch (Exception)
                     {

@@ -11,7 +11,7 @@ namespace Orion {
 		public static string[] PacketsEnds = new string[] { "</methodCall>" };
 		public static byte[][] BytePacketsEnds = null;
 		public static string ResponsePacketStr = "";
-		public static byte[] ResposePacketBytes = null;
+		public static byte[] ResponsePacketBytes = null;
 
 		/// <summary>
 		/// Markers are converted with Encoding.Default, the same encoding Unpack uses to decode, so
@@ -29,7 +29,7 @@ namespace Orion {
 			ResponsePacketStr = "<?xml version=\"1.0\" encoding=\"Windows-1251\" ?><methodResponse><params><param><value><boolean>true</boolean></value></param></params></methodResponse>";
 			// Content-Length counts characters of the body string; it equals the byte count only
 			// while the body stays single-byte in Encoding.Default.
-			ResposePacketBytes = Encoding.Default.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: " + ResponsePacketStr.Length.ToString() + "\r\nContent-Type: text/xml\r\nServer: oko\r\n\r\n" + ResponsePacketStr);
+			ResponsePacketBytes = Encoding.Default.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\nContent-Length: " + ResponsePacketStr.Length.ToString() + "\r\nContent-Type: text/xml\r\nServer: oko\r\n\r\n" + ResponsePacketStr);
 
 		}
 
@@ -83,7 +83,7 @@ namespace Orion {
 			switch (_msg.Type) {
 				case "ACKNOWLEDGE_ARM_ORION":
 					_msg.Text = ResponsePacketStr;
-					_msg.Content = ResposePacketBytes;
+					_msg.Content = ResponsePacketBytes;
 					return true;
 			}
 			#endregion

@@ -280,8 +280,8 @@ namespace Orion
                 _xmlDocument.LoadXml(_respond);
                 // Every member is read as a name/value pair in ChildNodes[0] and [1]. A member
                 // with fewer children throws and lands in the catch below as a subscribe error.
-                XmlNodeList _adressList = _xmlDocument.GetElementsByTagName("member");
-                foreach (XmlNode x_node in _adressList)
+                XmlNodeList _memberList = _xmlDocument.GetElementsByTagName("member");
+                foreach (XmlNode x_node in _memberList)
                 {
                     if (x_node.ChildNodes[0].InnerText == "RESULT")
                     {
@@ -453,7 +453,7 @@ namespace Orion
         public bool OpenOutgoingConnection(Message _msg, string _remoteIP, int _outPort, int _restoreConnectionTime, 
             int _keepAliveTime, int _acknowledgeTimeOut)
         {
-            OPROCONNECTION openedCn = null;
+            OPROCONNECTION oldestCn = null;
             bool _success = false;
             lock (Connections)
             {
@@ -489,10 +489,10 @@ namespace Orion
                                 if (_cn.RemoteIP == "") if (_cn.LastTime < _time)
                                     {
                                         _time = _cn.LastTime;
-                                        openedCn = _cn;
+                                        oldestCn = _cn;
                                     }
                             }
-                            if (openedCn == null)//если входящих нет, ищем любое самое старое
+                            if (oldestCn == null)//если входящих нет, ищем любое самое старое
                             {
                                 _time = DateTime.MaxValue;
                                 foreach (OPROCONNECTION _cn in Connections)
@@ -500,7 +500,7 @@ namespace Orion
                                     if (_cn.LastTime < _time)
                                     {
                                         _time = _cn.LastTime;
-                                        openedCn = _cn;
+                                        oldestCn = _cn;
                                     }
                                 }
                             }
@@ -521,14 +521,14 @@ namespace Orion
             }
             // Stop is called outside the lock. A stopping connection may call back into
             // RemoveConnection, which takes the same lock.
-            if (openedCn != null) openedCn.Stop();//закрываем самое старое соединение, если число подключений достигло максимального
+            if (oldestCn != null) oldestCn.Stop();//закрываем самое старое соединение, если число подключений достигло максимального
             return _success;
         }
 
         //добавление нового соединения
         public bool OpenIncomingConnection(Socket _socket, int _acknowledgeTimeOut)
         {
-            OPROCONNECTION openedCn = null;
+            OPROCONNECTION oldestCn = null;
             bool _success = false;
             lock (Connections)
             {
@@ -545,10 +545,10 @@ namespace Orion
                             if (_cn.RemoteIP == "") if (_cn.LastTime < _time)
                                 {
                                     _time = _cn.LastTime;
-                                    openedCn = _cn;
+                                    oldestCn = _cn;
                                 }
                         }
-                        if (openedCn == null)//если входящих нет, ищем любое самое старое
+                        if (oldestCn == null)//если входящих нет, ищем любое самое старое
                         {
                             _time = DateTime.MaxValue;
                             foreach (OPROCONNECTION _cn in Connections)
@@ -556,7 +556,7 @@ namespace Orion
                                 if (_cn.LastTime < _time)
                                 {
                                     _time = _cn.LastTime;
-                                    openedCn = _cn;
+                                    oldestCn = _cn;
                                 }
                             }
                         }
@@ -565,7 +565,7 @@ namespace Orion
                     _success = true;
                 }
             }
-            if (openedCn != null) openedCn.Stop();
+            if (oldestCn != null) oldestCn.Stop();
             return _success;
         }
 
@@ -574,16 +574,16 @@ namespace Orion
         {
             // Matches are gathered under the lock and stopped after it is released, as in
             // OpenOutgoingConnection.
-            List<OPROCONNECTION> _l = new List<OPROCONNECTION>();
+            List<OPROCONNECTION> _list = new List<OPROCONNECTION>();
             lock (Connections)
             {
                 foreach (OPROCONNECTION _cn in Connections)
                 {
                     if (_cn.Direction == OPROCONNECTION.DIRECTION.INCOMING) if (_cn.RemoteIP == _remoteIP)
-                            _l.Add(_cn);
+                            _list.Add(_cn);
                 }
             }
-            foreach (OPROCONNECTION _cn in _l)
+            foreach (OPROCONNECTION _cn in _list)
             {
                 _cn.Stop();
             }
@@ -599,15 +599,15 @@ namespace Orion
         //закрываем соединения с адресом
         public void StopConnections(string _remoteIP)
         {
-            List<OPROCONNECTION> _l = new List<OPROCONNECTION>();
+            List<OPROCONNECTION> _list = new List<OPROCONNECTION>();
             lock (Connections)
             {
                 foreach (OPROCONNECTION _cn in Connections)
                 {
-                    if (_cn.RemoteIP == _remoteIP) _l.Add(_cn);//добавляем в временный список
+                    if (_cn.RemoteIP == _remoteIP) _list.Add(_cn);//добавляем в временный список
                 }
             }
-            foreach (OPROCONNECTION _cn in _l)//закрываем соединения в временном списке
+            foreach (OPROCONNECTION _cn in _list)//закрываем соединения в временном списке
             {
                 _cn.Stop();
             }
