@@ -70,9 +70,9 @@ namespace OrionConnector
 
                     _module.Protocol = ARMProtocol;
                     uint r = _module.StartModule();
-                    // Only Module_Started leads to Connect; any other code leaves the module started
+                    // Only IDB_OK leads to Connect; any other code leaves the module started
                     // but unconnected, and OnStart still returns normally.
-                    if (r == Orion.ResultCode.Module_Started)                        // Если сервер запускается
+                    if (r == (uint)ArmOrionLib.eRESULT.IDB_OK)                        // Если сервер запускается
                     {
                         // ORION connects by the Orion/IP setting, ORIONPRO by the OrionPRO/Address
                         // setting; any other protocol value never connects.
